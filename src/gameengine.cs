@@ -237,7 +237,7 @@ namespace DDR
         public bool bPaused = false;
 
         // Results background tile
-        private Bitmap back = new Bitmap(GlobalConstants.APP_PATH + "\\res\\back.png");
+        private Bitmap back = new Bitmap(GlobalConstants.APP_PATH + "/res/back.png");
 
         // Constructor
         public GameEngine() { }
@@ -1808,7 +1808,7 @@ namespace DDR
             try
 			{
                 string filename = null;
-                filename = GlobalConstants.APP_PATH + "\\res\\" + nIdx;
+                filename = GlobalConstants.APP_PATH + "/res/" + nIdx;
                 bmp = new Bitmap(filename);
             }
             catch (System.Exception ex)

@@ -8,6 +8,8 @@ using System.Threading;
 
 namespace DDR
 {
+	public delegate void MethodCallInvoker(object[] arguments);
+
 	public class ControlInvoker {
 		private Control control;
 		Queue argumentInvokeList = new Queue();
@@ -396,6 +398,10 @@ namespace DDR
                     
                     BackBuffer = new Bitmap(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height);
 					ddrGraphics = Graphics.FromImage(BackBuffer);
+
+					// The window's graphics keeps the size it was made with: make it anew
+					clientDC.Dispose();
+					clientDC = CreateGraphics();
 				}
                 theGameEngine.InitRendererMetrics();
 				if(theGameEngine.nCurrentState == 22)

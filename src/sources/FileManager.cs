@@ -17,7 +17,7 @@ namespace DDR
 			StreamReader objReader = null;
 			try
 			{
-				objReader = new StreamReader(GlobalConstants.APP_PATH + "\\res\\l1.txt");
+				objReader = new StreamReader(GlobalConstants.APP_PATH + "/res/l1.txt");
 				szString = new string[167];
 				for(int nCount=StateEngine.ZERO;nCount<167;nCount++)
 				{
@@ -49,7 +49,7 @@ namespace DDR
 				StreamReader strmRdr =null;
 				try
 				{
-					strmRdr = new StreamReader(GlobalConstants.APP_PATH + "\\res\\Settings.txt",System.Text.Encoding.UTF8);
+					strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/Settings.txt",System.Text.Encoding.UTF8);
             		strmRdr.BaseStream.Read(byBuffer, StateEngine.ZERO, byBuffer.Length);
 				}
 				finally
@@ -76,7 +76,7 @@ namespace DDR
 				StreamWriter strmWriter =null;
 				try
 				{
-					strmWriter = new StreamWriter(GlobalConstants.APP_PATH + "\\res\\Settings.txt", false, System.Text.Encoding.UTF8);
+					strmWriter = new StreamWriter(GlobalConstants.APP_PATH + "/res/Settings.txt", false, System.Text.Encoding.UTF8);
 					strmWriter.BaseStream.Write(byBuffer, StateEngine.ZERO, byBuffer.Length);
 				}
 				finally
@@ -100,7 +100,7 @@ namespace DDR
 			StreamWriter sw = null;
 			try
 			{
-				sw = new StreamWriter(GlobalConstants.APP_PATH + "\\res\\" + Filename, append, Encoding.ASCII);
+				sw = new StreamWriter(GlobalConstants.APP_PATH + "/res/" + Filename, append, Encoding.ASCII);
 				sw.Write(data);
 			}
 			finally
@@ -122,7 +122,7 @@ namespace DDR
 			{
                 if(streamLength <StateEngine.ONE_VALUE)
 				streamLength=StateEngine.N_1024*StateEngine.N_32;
-				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "\\res\\" + filename);
+				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/" + filename);
 
 				byte[] byTempBuffer = new byte[streamLength];
 				int nCount = strmRdr.BaseStream.Read(byTempBuffer, StateEngine.ZERO, byTempBuffer.Length);
@@ -178,7 +178,7 @@ namespace DDR
 		{
 			try
 			{
-				wadStream = new StreamReader(GlobalConstants.APP_PATH + "\\res\\" + wadFile);
+				wadStream = new StreamReader(GlobalConstants.APP_PATH + "/res/" + wadFile);
 
 				nNumFiles = ((wadStream.Read() & 0xff) << 24) | ((wadStream.Read() & 0xff) << 16)
 				| ((wadStream.Read() & 0xff) << 8) | (wadStream.Read() & 0xff);
@@ -226,7 +226,7 @@ namespace DDR
 			
 			try
 			{
-				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "\\res\\" + szFile);
+				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/" + szFile);
 				int nNoOfFiles =(Convert.ToByte(strmRdr.Read()) & 0xff) << 24 | ((Convert.ToByte(strmRdr.Read()) & 0xff) << 16)
 					| ((Convert.ToByte(strmRdr.Read()) & 0xff) << 8) | Convert.ToByte(strmRdr.Read()) & 0xff;
 				nWadFileStart = -StateEngine.ONE_VALUE;

@@ -49,6 +49,16 @@ namespace DDR
 		private const int SOFTKEY_YES = 11;
 		private const int SOFTKEY_NO = 12;
 
+		// Shared numbers and the indices of the menu arrow dimensions (x edges at 0 and 2, top and bottom at 3 and 5)
+		public const int ZERO = 0;
+		public const int ONE_VALUE = 1;
+		public const int N_32 = 32;
+		public const int N_1024 = 1024;
+		public const int FIRST_INDEX = 0;
+		public const int THIRD_INDEX = 2;
+		public const int FOURTH_INDEX = 3;
+		public const int SIXTHINDEX = 5;
+
 		public int nNextState;
 		public int nCurrentState;
 		public int nPreviousState;

@@ -182,9 +182,9 @@ namespace DDR
                     waveOutSetVolume(System.IntPtr.Zero, S_curVolumeLevel * GlobalConstants.SOUND_UNIT);
                     sndManager = new SoundManager();
                     if (S_bLoopMusic)
-                        sndManager.Play(GlobalConstants.APP_PATH + "\\res\\" + S_szFiles[S_nMusic]);
+                        sndManager.Play(GlobalConstants.APP_PATH + "/res/" + S_szFiles[S_nMusic]);
                     else
-                        sndManager.Play(GlobalConstants.APP_PATH + "\\res\\" + S_szFiles[S_nMusic]);
+                        sndManager.Play(GlobalConstants.APP_PATH + "/res/" + S_szFiles[S_nMusic]);
 
 
                    S_nPlayEventTime = StateEngine.CurrentTimeMillis();

@@ -60,7 +60,7 @@ namespace DDR
         {
             try
             {
-                StreamReader SR = new StreamReader(GlobalConstants.APP_PATH + "\\res\\" + fontDatafile);
+                StreamReader SR = new StreamReader(GlobalConstants.APP_PATH + "/res/" + fontDatafile);
                 LoadFontData(SR.BaseStream);
             }
             catch (Exception)
@@ -108,7 +108,7 @@ namespace DDR
             {
                 fontImage = null;
                 fontImage = (Image)fImage;
-                fontFileStream = new StreamReader(GlobalConstants.APP_PATH + "\\res\\" + "font.png");
+                fontFileStream = new StreamReader(GlobalConstants.APP_PATH + "/res/" + "font.png");
                 LoadFontImagePixels();
             }
             catch (Exception)
@@ -204,6 +204,19 @@ namespace DDR
                             fontRGBData[i + 7] = Tcolor.R;
                             fontRGBData[i + 8] = Tcolor.G;
                             fontRGBData[i + 9] = Tcolor.B;
+
+                            // The palette changed: recompute the PLTE chunk's CRC (over type and data)
+                            int nLength = (fontRGBData[i - 4] << 24) | (fontRGBData[i - 3] << 16) | (fontRGBData[i - 2] << 8) | fontRGBData[i - 1];
+                            uint nCrc = 0xFFFFFFFF;
+                            for (int j = i; j < i + 4 + nLength; j++)
+                            {
+                                nCrc ^= fontRGBData[j];
+                                for (int k = 0; k < 8; k++)
+                                    nCrc = (nCrc & 1) != 0 ? 0xEDB88320 ^ (nCrc >> 1) : nCrc >> 1;
+                            }
+                            nCrc = ~nCrc;
+                            for (int j = 0; j < 4; j++)
+                                fontRGBData[i + 4 + nLength + j] = (byte)(nCrc >> (24 - 8 * j));
                             break;
                         }
                     }
