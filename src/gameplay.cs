@@ -157,8 +157,7 @@ namespace DDR
             if (hyouka < 3 || hyouka == 5) Popn_Add_Point(hyouka, nPopn_cbCnt);
             if (hyouka == 0 || hyouka == 5) Popn_IncMeter(2);
             else if (hyouka == 1) Popn_IncMeter(1);
-            else if (hyouka == 3) Popn_DecMeter(1);
-            else if (hyouka != 2) Popn_DecMeter(2);
+            else if (hyouka == 4 || hyouka == 6) Popn_DecMeter(1);
             nPopn_chrCounter = 8;
             nPopn_chrCounter2 = hyouka;
 
