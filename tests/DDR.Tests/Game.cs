@@ -68,10 +68,11 @@ namespace DDR.Tests
 			for (int i = 0; i < nCount; i++) Frame();
 		}
 
-		// A key as the form gets it, then a frame
-		public void Key(Keys key)
+		// Keys as the form gets them, then a frame
+		public void Key(params Keys[] keys)
 		{
-			Form.GetType().GetMethod("OnKeyDown", ANY).Invoke(Form, new object[] { new KeyEventArgs(key) });
+			foreach (Keys key in keys)
+				Form.GetType().GetMethod("OnKeyDown", ANY).Invoke(Form, new object[] { new KeyEventArgs(key) });
 			Frame();
 		}
 
