@@ -108,7 +108,6 @@ namespace DDR
                         if (targetArrow >= 0 && asi[targetArrow, 5] == 0)
                         {
                             // perfect, great, good or boo by the time difference
-                            minTime = Math.Abs(diffTime);
                             Popn_SetHyouka(targetArrow, minTime < 100 ? 0 : minTime < 200 ? 1 : minTime < 300 ? 2 : 3);
                         }
                     }
@@ -167,16 +166,13 @@ namespace DDR
                 nPopn_vibratorOnTime = CurrentTimeMillis();
             }
             if (hyouka < 5) asi[nArrow, 5] = 1;
-            if (hyouka >= 5)
+            else
             {
                 // The freeze arrow's end: release the lane
                 ddr_nagaoshiStatus[nLane, 1] = -1;
                 ddr_nagaoshiStatus[nLane, 2] = 1;
             }
-            if (asi[nArrow, 3] == 0 || hyouka == 5)
-            {
-                if (hyouka != 4) asi[nArrow, 2] = 8;
-            }
+            if (asi[nArrow, 3] == 0 || hyouka == 5) asi[nArrow, 2] = 8;
             else if (hyouka < 3)
             {
                 // A freeze arrow hit: hold it
@@ -196,7 +192,6 @@ namespace DDR
 		 */
 		private void MyDrawGame(GameGraphics g)
 		{
-            if (gameBackground == null) return;
             if (bRedrawAll)
             {
                 g.DrawImage(gameBackground, 0, 0);
@@ -212,7 +207,7 @@ namespace DDR
             // Arrow holder and arrows, inside the play area
             CacheArea(g, 10 + GlobalConstants.ARROWXPOS, 40, 163, 176);
             DrawArowHolderAnimations(g);
-            if (regclip != null) g.GetGraphics().Clip = regclip;
+            g.GetGraphics().Clip = regclip;
             for (int i = 0; i < 200; i++)
             {
                 if (asi[i, 2] == 8) continue;
@@ -225,7 +220,7 @@ namespace DDR
                 }
                 else DDR_DrawArrow(g, asi[i, 2], y1, GetAnimCounter() == 3 ? 3 : 0);
             }
-            if (reg != null) g.GetGraphics().Clip = reg;
+            g.GetGraphics().Clip = reg;
 
             // Power bar
             if (bPopn_mtChg)
