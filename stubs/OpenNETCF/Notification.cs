@@ -10,8 +10,7 @@ namespace OpenNETCF.Notification
 		public enum LedState
 		{
 			Off = 0,
-			On = 1,
-			Blink = 2
+			On = 1
 		}
 
 		public void SetLedStatus(int nLedNum, LedState state)
