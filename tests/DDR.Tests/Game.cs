@@ -124,6 +124,15 @@ namespace DDR.Tests
 			return typeof(GameEngine).Assembly.GetType("DDR.SoundPlayer").GetField(szName, ANY).GetValue(null);
 		}
 
+		// Settings.txt as the game saves it: the default volume and one byte set
+		public static void WriteSettings(int nOffset, int nValue)
+		{
+			byte[] settings = new byte[54];
+			settings[(int)SaveBufferOffsets.FILE_SETTINGS_VOLUME] = 8;
+			settings[nOffset] = (byte)nValue;
+			File.WriteAllBytes(SettingsFile, settings);
+		}
+
 		public byte Setting(SaveBufferOffsets offset)
 		{
 			return Get<byte[]>("resData")[(int)offset];

@@ -122,10 +122,7 @@ namespace DDR.Tests
 		[Fact]
 		public void ScoreRankingCyclesSongsWithTheirHighScoresAndBackgrounds()
 		{
-			byte[] settings = new byte[54];
-			settings[(int)SaveBufferOffsets.FILE_SETTINGS_VOLUME] = 8;
-			settings[(int)SaveBufferOffsets.FILE_SETTINGS_SCORE + 10 * 4 + 2] = 1;
-			File.WriteAllBytes(Game.SettingsFile, settings);
+			Game.WriteSettings((int)SaveBufferOffsets.FILE_SETTINGS_SCORE + 10 * 4 + 2, 1);
 			using (Game game = new Game(true))
 			{
 				game.ToMainMenu();

@@ -228,10 +228,7 @@ namespace DDR.Tests
 			WriteChart(new int[,] { { 1800, TAP, LEFT, 0 }, { 1800, TAP, RIGHT, 0 } });
 			foreach (int nSetting in new int[] { 0, 3 })
 			{
-				byte[] settings = new byte[54];
-				settings[(int)SaveBufferOffsets.FILE_SETTINGS_DIFF] = (byte)nSetting;
-				settings[(int)SaveBufferOffsets.FILE_SETTINGS_VOLUME] = 8;
-				File.WriteAllBytes(Game.SettingsFile, settings);
+				Game.WriteSettings((int)SaveBufferOffsets.FILE_SETTINGS_DIFF, nSetting);
 				using (Game game = new Game(true))
 				{
 					Play(game, 0);
@@ -265,10 +262,7 @@ namespace DDR.Tests
 			WriteChart(new int[,] { { 1200, TAP, LEFT, 0 } });
 			foreach (int nVibration in new int[] { 1, 0 })
 			{
-				byte[] settings = new byte[54];
-				settings[(int)SaveBufferOffsets.FILE_SETTINGS_CONFIRM] = (byte)nVibration;
-				settings[(int)SaveBufferOffsets.FILE_SETTINGS_VOLUME] = 8;
-				File.WriteAllBytes(Game.SettingsFile, settings);
+				Game.WriteSettings((int)SaveBufferOffsets.FILE_SETTINGS_CONFIRM, nVibration);
 				StringWriter error = new StringWriter();
 				TextWriter oldError = Console.Error;
 				Console.SetError(error);
