@@ -46,7 +46,7 @@ namespace DDR
             while (stepFlg)
             {
                 int nPtr = nAsiRawDataPtr + currentIndex * 4;
-                int nTime = ((asiRawData[nPtr] & 0xff) << 8 | (asiRawData[nPtr + 1] & 0xff)) * 10;
+                int nTime = AsiTime(nPtr);
                 int nType = asiRawData[nPtr + 2] & 0xff;
                 if (nTime - currentTime > delayTime) break;
                 currentIndex++;
@@ -73,10 +73,20 @@ namespace DDR
                     // The freeze arrow ends at the next end record of its lane
                     int nEnd = nPtr + 4;
                     while ((asiRawData[nEnd + 2] & 0xff) != 1 && ((asiRawData[nEnd + 2] & 0xff) != 3 || (asiRawData[nEnd + 3] & 15) != nLane + 5)) nEnd += 4;
-                    asi[i, 4] = ((asiRawData[nEnd] & 0xff) << 8 | (asiRawData[nEnd + 1] & 0xff)) * 10;
+                    asi[i, 4] = AsiTime(nEnd);
                     asi[i, 7] = nIdx++;
                 }
             }
+		}
+
+		/*
+		 *	AsiTime()
+		 *
+		 *	The time in ms of the step record at nPtr.
+		 */
+		private int AsiTime(int nPtr)
+		{
+            return ((asiRawData[nPtr] & 0xff) << 8 | (asiRawData[nPtr + 1] & 0xff)) * 10;
 		}
 
 		/*
@@ -240,7 +250,8 @@ namespace DDR
                 int h = nPopn_chrCounter2;
                 bitmapFont.GetCachedStringDimensions(FileManager.szString[13 + h], nBitmapSizes);
                 CacheArea(g, GlobalConstants.IM_HITRESULT[h, 0] - nBitmapSizes[0] / 2, GlobalConstants.IM_HITRESULT[h, 1], nBitmapSizes[0], nBitmapSizes[1]);
-                bitmapFont.DrawStringBitmap(g, FileManager.szString[13 + h], GlobalConstants.IM_HITRESULT[h, 0], GlobalConstants.IM_HITRESULT[h, 1], Color.FromArgb(GlobalConstants.IM_HITRESULT[h, 2], GlobalConstants.IM_HITRESULT[h, 3], GlobalConstants.IM_HITRESULT[h, 4]), Color.FromArgb(GlobalConstants.IM_HITRESULT[h, 2], GlobalConstants.IM_HITRESULT[h, 3], GlobalConstants.IM_HITRESULT[h, 4]), Color.FromArgb(GlobalConstants.IM_HITRESULT[h, 5], GlobalConstants.IM_HITRESULT[h, 6], GlobalConstants.IM_HITRESULT[h, 7]), 1, GlobalConstants.TOP | GlobalConstants.HCENTER);
+                Color textColor = Color.FromArgb(GlobalConstants.IM_HITRESULT[h, 2], GlobalConstants.IM_HITRESULT[h, 3], GlobalConstants.IM_HITRESULT[h, 4]);
+                bitmapFont.DrawStringBitmap(g, FileManager.szString[13 + h], GlobalConstants.IM_HITRESULT[h, 0], GlobalConstants.IM_HITRESULT[h, 1], textColor, textColor, Color.FromArgb(GlobalConstants.IM_HITRESULT[h, 5], GlobalConstants.IM_HITRESULT[h, 6], GlobalConstants.IM_HITRESULT[h, 7]), 1, GlobalConstants.TOP | GlobalConstants.HCENTER);
                 nPopn_chrCounter--;
             }
 
