@@ -216,12 +216,15 @@ namespace DDR.Tests
 					Thread.Sleep(10);
 				}
 				Assert.Equal(7, game.State);
+				// the loop ends and exits through the form, which must keep its messages going
 				StateEngine.bIsRunning = false;
-				for (int i = 0; i < 50; i++)
+				Thread gameThread = game.Get<Thread>("gameThread");
+				while (gameThread.IsAlive && StateEngine.CurrentTimeMillis() < nEnd + 5000)
 				{
 					Application.DoEvents();
 					Thread.Sleep(10);
 				}
+				Assert.False(gameThread.IsAlive);
 			}
 		}
 	}
