@@ -178,7 +178,7 @@ namespace DDR
 		{
 			try
 			{
-				wadStream = new StreamReader(GlobalConstants.APP_PATH + "/res/" + wadFile);
+				wadStream = new StreamReader(GlobalConstants.APP_PATH + "/res/" + wadFile, Encoding.GetEncoding(28591), false);
 
 				nNumFiles = ((wadStream.Read() & 0xff) << 24) | ((wadStream.Read() & 0xff) << 16)
 				| ((wadStream.Read() & 0xff) << 8) | (wadStream.Read() & 0xff);
@@ -226,7 +226,7 @@ namespace DDR
 			
 			try
 			{
-				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/" + szFile);
+				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/" + szFile, Encoding.GetEncoding(28591), false);
 				int nNoOfFiles =(Convert.ToByte(strmRdr.Read()) & 0xff) << 24 | ((Convert.ToByte(strmRdr.Read()) & 0xff) << 16)
 					| ((Convert.ToByte(strmRdr.Read()) & 0xff) << 8) | Convert.ToByte(strmRdr.Read()) & 0xff;
 				nWadFileStart = -StateEngine.ONE_VALUE;

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -122,6 +123,30 @@ namespace DDR.Tests
 		public static object Sound(string szName)
 		{
 			return typeof(GameEngine).Assembly.GetType("DDR.SoundPlayer").GetField(szName, ANY).GetValue(null);
+		}
+
+		[DllImport("libc")]
+		private static extern int dup(int nFd);
+
+		[DllImport("libc")]
+		private static extern int dup2(int nFd, int nFd2);
+
+		// What the native stand-ins print to standard error while action runs
+		public static string NativeOutput(Action action)
+		{
+			string szFile = Path.GetTempFileName();
+			int nSaved = dup(2);
+			using (FileStream stream = new FileStream(szFile, FileMode.Create))
+				dup2((int)stream.SafeFileHandle.DangerousGetHandle(), 2);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				dup2(nSaved, 2);
+			}
+			return File.ReadAllText(szFile);
 		}
 
 		// Settings.txt as the game saves it: the default volume and one byte set

@@ -83,6 +83,24 @@ namespace DDR.Tests
 		}
 
 		[Fact]
+		public void TheConfirmMenuShowsTheAnswerChosenAndYesGoesOn()
+		{
+			using (Game game = new Game())
+			{
+				game.RunTo(6);
+				game.Engine.ChangeState(-8);
+				game.RunTo(-8);
+				Assert.Equal("< No >", StateEngine.sb.ToString());
+				game.Key(Keys.Left);
+				Assert.Equal("< Yes >", StateEngine.sb.ToString());
+				// yes goes to the state to confirm, here the first (0, the logo) on a cleared stack
+				game.Key(Keys.Enter);
+				game.Frame();
+				Assert.Equal(0, game.State);
+			}
+		}
+
+		[Fact]
 		public void SettingsChangeAndAreReadBackAtTheNextStart()
 		{
 			using (Game game = new Game())

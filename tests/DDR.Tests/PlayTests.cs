@@ -84,7 +84,8 @@ namespace DDR.Tests
 			WriteChart(new int[,] { { 1500, TAP, LEFT, 0 }, { 2000, TAP, RIGHT, 0 } });
 			using (Game game = new Game())
 			{
-				Play(game, 0);
+				// the song is asked to loop (SND_ASYNC | SND_LOOP)
+				Assert.Contains("SndPlayAsync flags 9", Game.NativeOutput(() => Play(game, 0)));
 				Assert.Equal(0, (int)Game.Sound("S_nMusic"));
 				game.RunUntil(() => game.Get<int[,]>("asi")[0, 2] == LEFT - 1);
 				Hit(game, 1500, LEFT);

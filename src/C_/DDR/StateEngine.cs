@@ -248,7 +248,7 @@ namespace DDR
 				nStateStack = new int[16];
 			if (nStateStackPos < 15)
 			{
-				if( nState==nStateStack[nStateStackPos])
+				if( nStateStackPos > 0 && nState==nStateStack[nStateStackPos])
 					return;
 				nStateStackPos++;
 				nStateStack[nStateStackPos] = nState;
@@ -1378,6 +1378,7 @@ namespace DDR
 					
 					if (bRedrawMenu ||  bRedrawAll)
 					{
+						sb = sb.Remove(0, sb.Length);
 						if (nCurrentMenuItem == 0)
 							sb.Append("< ").Append(GlobalConstants.SOFTKEYLABELS[ SOFTKEY_YES ]).Append(" >");
 						else

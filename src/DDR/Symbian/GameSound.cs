@@ -131,14 +131,16 @@ namespace DDR
         const int SND_SCOPE_PROCESS = 0x0000001;
         static object synObject = new object();
 
-        public void Play(string file)
+        public void Play(string file, bool bLoop)
         {
             lock (synObject)
             {
                 try
                 {
+                    if (soundPlaying)
+                        Stop();
                     result = SafeNativeMethods.SndOpen(file, ref sndHandle);
-                    result = SafeNativeMethods.SndPlayAsync(sndHandle, (int)Flags.SND_ASYNC);
+                    result = SafeNativeMethods.SndPlayAsync(sndHandle, (uint)(bLoop ? Flags.SND_ASYNC | Flags.SND_LOOP : Flags.SND_ASYNC));
                     System.Threading.Thread.Sleep(10);
                     soundPlaying = true;
 

@@ -132,7 +132,7 @@ namespace DDR
         {
             if (transparency == false)
             {
-                g.DrawImage(image, new Rectangle(dx, dy, width, height),
+                g.DrawImage(image, new Rectangle(dx + ntranslateX, dy + ntranslateY, width, height),
                     new Rectangle(sx, sy, width, height), GraphicsUnit.Pixel);
 
             }
@@ -295,8 +295,16 @@ namespace DDR
         {
             try
             {
+                if ((anchor & GlobalConstants.RIGHT) != 0)
+                    x_dest -= width;
+                else if ((anchor & GlobalConstants.HCENTER) != 0)
+                    x_dest -= width / 2;
+                if ((anchor & GlobalConstants.BOTTOM) != 0)
+                    y_dest -= height;
+                if ((anchor & GlobalConstants.VCENTER) != 0)
+                    y_dest -= height / 2;
                 if (this.nclipStack[this.ncurClip, 2] > 0 && this.nclipStack[this.ncurClip, 3] > 0)
-                    g.DrawImage(img, x_dest, y_dest, new Rectangle(x_src, y_src,
+                    g.DrawImage(img, x_dest + this.ntranslateX, y_dest + this.ntranslateY, new Rectangle(x_src, y_src,
                         width, height), GraphicsUnit.Pixel);
 
             }

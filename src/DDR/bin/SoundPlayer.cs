@@ -182,9 +182,9 @@ namespace DDR
                     waveOutSetVolume(System.IntPtr.Zero, S_curVolumeLevel * GlobalConstants.SOUND_UNIT);
                     sndManager = new SoundManager();
                     if (S_bLoopMusic)
-                        sndManager.Play(GlobalConstants.APP_PATH + "/res/" + S_szFiles[S_nMusic]);
+                        sndManager.Play(GlobalConstants.APP_PATH + "/res/" + S_szFiles[S_nMusic], true);
                     else
-                        sndManager.Play(GlobalConstants.APP_PATH + "/res/" + S_szFiles[S_nMusic]);
+                        sndManager.Play(GlobalConstants.APP_PATH + "/res/" + S_szFiles[S_nMusic], false);
 
 
                    S_nPlayEventTime = StateEngine.CurrentTimeMillis();
@@ -218,7 +218,7 @@ namespace DDR
             else if (S_nMusic != -1)
                 S_SystemPlayMusic(false);
 
-            waveOutSetVolume(System.IntPtr.Zero, 0);
+            waveOutSetVolume(System.IntPtr.Zero, bMute ? 0 : S_curVolumeLevel * GlobalConstants.SOUND_UNIT);
         }
         static void S_SystemSetVolume()
         {

@@ -559,8 +559,8 @@ namespace DDR
 
                                 g.SetColor(textColor);
                                 DrawChar(g, charX, charY,
-                                    x + charXOffset + nshadowOffsetX,
-                                    y + charYOffset + nshadowOffsetY,
+                                    x + charXOffset,
+                                    y + charYOffset,
                                     width, height, Transparency);
                             }
                             else
@@ -653,8 +653,8 @@ namespace DDR
 
                                 g.SetColor(textColor);
                                 DrawChar(g, charX, charY,
-                                    x + charXOffset + nshadowOffsetX,
-                                    y + charYOffset + nshadowOffsetY,
+                                    x + charXOffset,
+                                    y + charYOffset,
                                     width, height, Transparency);
                             }
                             else

@@ -1,0 +1,112 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace DDR.Tests
+{
+	/*
+	 * The helpers the game draws, plays and reads its files with.
+	 */
+	public class HelperTests
+	{
+		private const BindingFlags ANY = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+
+		// A static method of the sound player (an internal class of DDR)
+		private static object CallSound(string szName, params object[] args)
+		{
+			return typeof(GameEngine).Assembly.GetType("DDR.SoundPlayer").GetMethod(szName, ANY).Invoke(null, args);
+		}
+
+		private static int LeftmostLit(Bitmap bmp)
+		{
+			for (int i = 0; i < bmp.Width; i++)
+				for (int j = 0; j < bmp.Height; j++)
+					if (bmp.GetPixel(i, j).ToArgb() != Color.Black.ToArgb()) return i;
+			return -1;
+		}
+
+		[Fact]
+		public void GraphicsDrawTranslatedAndAnchoredAndFontShadowsFallBehindTheText()
+		{
+			using (Bitmap bmp = new Bitmap(40, 40))
+			using (Bitmap img = new Bitmap(4, 4))
+			using (Graphics gr = Graphics.FromImage(bmp))
+			{
+				using (Graphics gi = Graphics.FromImage(img)) gi.Clear(Color.Red);
+				gr.Clear(Color.Black);
+				GameGraphics g = new GameGraphics();
+				g.SetGraphics(gr, 0, 0, 40, 40);
+				g.Translate(5, 7);
+				g.DrawImage(img, 10, 10, 0, 0, 4, 4, false);
+				Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(15, 17).ToArgb());
+				Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(14, 16).ToArgb());
+
+				// the bottom right corner at (30, 30), translated
+				g.DrawRegion(img, 0, 0, 4, 4, 0, 30, 30, GlobalConstants.BOTTOM | GlobalConstants.RIGHT);
+				Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(31, 33).ToArgb());
+				Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(35, 37).ToArgb());
+
+				BitmapFont font = new BitmapFont();
+				font.LoadFontImage(GlobalConstants.APP_PATH + "/res/font.png");
+				font.LoadFontData("font.dat");
+				g.Translate(-5, -7);
+				gr.Clear(Color.Black);
+				font.DrawString(g, "l", 10, 10, GlobalConstants.TOP | GlobalConstants.LEFT, false);
+				int nPlain = LeftmostLit(bmp);
+				gr.Clear(Color.Black);
+				font.SetFontShadowOffset(3, 0);
+				font.DrawString(g, "l", 10, 10, GlobalConstants.TOP | GlobalConstants.LEFT, false);
+				Assert.Equal(nPlain, LeftmostLit(bmp));
+			}
+		}
+
+		[Fact]
+		public void SoundUnmutesAtItsVolumeAndClosesASoundItReplaces()
+		{
+			CallSound("S_SystemInit", new string[] { "song01.mp3" }, new byte[1]);
+			CallSound("S_PlayMusic", 0, true);
+			CallSound("S_UpdateSound");
+			CallSound("S_Mute", true);
+			CallSound("S_UpdateSound");
+			CallSound("S_Mute", false);
+			CallSound("S_UpdateSound");
+			object[] args = { IntPtr.Zero, 0 };
+			CallSound("waveOutGetVolume", args);
+			Assert.Equal(unchecked(75 * GlobalConstants.SOUND_UNIT), (int)args[1]);
+			CallSound("S_SystemStopMusic");
+
+			SoundManager sound = new SoundManager();
+			string szOutput = Game.NativeOutput(() =>
+			{
+				sound.Play("a.mp3", false);
+				sound.Play("b.mp3", false);
+				sound.Stop();
+			});
+			Assert.Matches("SndOpen a.mp3\n(.*\n)*aygshell: SndClose\n(.*\n)*aygshell: SndOpen b.mp3", szOutput);
+		}
+
+		[Fact]
+		public void ArchiveHeadersReadEveryByteValue()
+		{
+			// two files: 0x80 bytes at 0, then 0x90 bytes of 0xAB at 0x80
+			byte[] wad = new byte[4 + 16 + 0x110];
+			wad[3] = 2;
+			wad[11] = 0x80;
+			wad[15] = 0x80;
+			wad[19] = 0x90;
+			for (int i = 20 + 0x80; i < wad.Length; i++) wad[i] = 0xAB;
+			File.WriteAllBytes(GlobalConstants.APP_PATH + "/res/test.wad", wad);
+
+			FileManager.OpenWad("test.wad");
+			FileManager.GetFilePosition(1);
+			FileManager.CloseWad();
+			Assert.Equal(0x80, FileManager.nWadFileStart);
+			Assert.Equal(0x90, FileManager.nWadFileLength);
+
+			using (StreamReader reader = FileManager.ReadFromWad("test.wad", 1))
+				Assert.Equal(0xAB, reader.Read());
+		}
+	}
+}
