@@ -602,9 +602,9 @@ namespace DDR
             {
       					nItemCount=2;
 	            	nTempScrollDistance=theGameEngine.bitmapFont.GetFontHeight();
-                startX = theGameEngine.nStartXConformation;
-              	endX=startX+theGameEngine.nWidthConformation[StateEngine.ZERO];
-              	nMenuStartY = theGameEngine.nStartYConformation;
+                startX = theGameEngine.nStartXConfirmation;
+              	endX=startX+theGameEngine.nWidthConfirmation[StateEngine.ZERO];
+              	nMenuStartY = theGameEngine.nStartYConfirmation;
               	yRight=nMenuStartY+nTempScrollDistance;
               	nMenuEndY=nMenuStartY+(nTempScrollDistance*(nItemCount+StateEngine.ONE_VALUE));
             }
@@ -653,7 +653,7 @@ namespace DDR
 				    nLastItemSelected=StateEngine.nCurrentMenuItem = lastIndex;
 
                	if(theGameEngine.nMenuType == 0 || theGameEngine.nMenuType == 2)
-				    theGameEngine.nArrayFilled=false;
+				    theGameEngine.bArrayFilled=false;
             }
         }
     }

@@ -38,8 +38,8 @@ namespace DDR
         public int nWidthMenuItem;
         public int nSStartY;
         public int nSEndY;
-        public int nStartXConformation;
-        public int nStartYConformation;
+        public int nStartXConfirmation;
+        public int nStartYConfirmation;
         private bool bCreditsInitialised;
         private long nCurrentTime;
 
@@ -104,7 +104,7 @@ namespace DDR
         private int nPopn_gameResult;
         private bool bTaskInit;
         private int nPopn_taskCounter;
-        private bool nPopn_taskCounter2;
+        private bool bRetrySelected;
         private int nFrameCount;
         private bool bPopn_vibratorOn;
         private bool bIsVibrating;
@@ -165,7 +165,7 @@ namespace DDR
         public int[] nMenuItemWidths = new int[6];
 
         /** <summary>filled = true, array not filled = false</summary> */
-        public bool nArrayFilled = false;
+        public bool bArrayFilled = false;
 
         /** <summary>left arrow dimensions</summary> */
         public int[] nLArrowDimension = new int[6];
@@ -173,8 +173,8 @@ namespace DDR
         /** <summary>right arrow dimensions</summary> */
         public int[] nRArrowDimension = new int[6];
 
-        /** <summary>holds widths separately for conformation</summary> */
-        public int[] nWidthConformation = new int[2];
+        /** <summary>holds widths separately for confirmation</summary> */
+        public int[] nWidthConfirmation = new int[2];
 
         // Settings Buffer
         private byte[] resData = new byte[54];
@@ -691,10 +691,10 @@ namespace DDR
                 if (nCurrentState != 7) nFrameCount++;
                 if (nCurrentState == 22 && resData[(int)SaveBufferOffsets.FILE_SETTINGS_VOLUME] > 0)
                 {
-                    long quoinMusic = SoundPlayer.S_nPlayEventTime;
-                    if (quoinMusic > 0)
+                    long nMusicStartTime = SoundPlayer.S_nPlayEventTime;
+                    if (nMusicStartTime > 0)
                     {
-                        startTime = quoinMusic;
+                        startTime = nMusicStartTime;
                         currentTime = 0;
                     }
                     SoundPlayer.S_nPlayEventTime = 0;
@@ -895,7 +895,7 @@ namespace DDR
                         if (nCurImgIndex == 11)
 						{
                             nCurrentTime = CurrentTimeMillis();
-                            nPopn_taskCounter2 = true;
+                            bRetrySelected = true;
                             nFrameCount = 0;
                             nCurResultsScreen = 0;
                             SoundPlayer.S_PlayMusic((int)MusicList.RESULTS_JINGLE, false);
@@ -907,12 +907,12 @@ namespace DDR
                         {
                             if (ProcessKey(37) || ProcessKey(39) || ProcessKey(52) || ProcessKey(54))
                             {
-                                nPopn_taskCounter2 = !nPopn_taskCounter2;
+                                bRetrySelected = !bRetrySelected;
                                 bQueueRedrawMenu = true;
                             }
                             else if (ProcessKey((int)KeyList.ENTER) || ProcessKey((int)KeyList.SELECT))
                             {
-                                if (nPopn_taskCounter2) ChangeState(15, true); else ChangeState(4, true);
+                                if (bRetrySelected) ChangeState(15, true); else ChangeState(4, true);
                             }
                         }
                         if (nFrameCount >= 130 && nCurResultsScreen > 0 && nPopn_gameResult == 3)
@@ -1375,7 +1375,7 @@ namespace DDR
                                 int dx = nCanvasWidth / 2 - (xScale + xTScale) / 2;
                                 bitmapFont.DrawStringBitmap(nDbGraphics, FileManager.szString[30], dx, nCanvasHeight - 25 + 2, Color.FromArgb(255, 255, 255), Color.FromArgb(255, 255, 255), Color.FromArgb(90, 137, 0), 1, GlobalConstants.TOP | GlobalConstants.LEFT);
 								bitmapFont.DrawStringBitmap(nDbGraphics, FileManager.szString[31], dx + xScale, nCanvasHeight - 25 + 2, Color.FromArgb(14, 14, 14), Color.FromArgb(14, 14, 14), Color.FromArgb(90, 137, 0), 1, GlobalConstants.TOP | GlobalConstants.LEFT);
-                                if (nPopn_taskCounter2) bitmapFont.DrawStringBitmap(nDbGraphics, FileManager.szString[32], dx + xScale, nCanvasHeight - 25 + 2, Color.FromArgb(255, 255, 255), Color.FromArgb(255, 255, 255), Color.FromArgb(90, 137, 0), 1, GlobalConstants.TOP | GlobalConstants.LEFT);
+                                if (bRetrySelected) bitmapFont.DrawStringBitmap(nDbGraphics, FileManager.szString[32], dx + xScale, nCanvasHeight - 25 + 2, Color.FromArgb(255, 255, 255), Color.FromArgb(255, 255, 255), Color.FromArgb(90, 137, 0), 1, GlobalConstants.TOP | GlobalConstants.LEFT);
                                 else
                                 {
                                     sb = sb.Remove(0, sb.Length);
@@ -1542,7 +1542,7 @@ namespace DDR
                     case 29: // results view
                         if (szCacheCommand.Equals(GlobalConstants.SOFTKEYLABELS[0]))
                         {
-                            if (nPopn_taskCounter2) ChangeState(15, true); else ChangeState(4, true);
+                            if (bRetrySelected) ChangeState(15, true); else ChangeState(4, true);
                         }
                         break;
                     case 7: // pause
@@ -1797,18 +1797,18 @@ namespace DDR
 		}
 
         /**
-         * <summary>GameEngine.LoadImage(String nIdx)</summary>
+         * <summary>GameEngine.LoadImage(String szFileName)</summary>
          * Helper menu to reduce coding errors.
-         * <param name="nIdx">the index of the bitmap to load that exists within the bitmapList</param>
+         * <param name="szFileName">the name of the image file in res/</param>
          * <returns>Helper function that loads an image as a Bitmap</returns>
          */
-        private Bitmap LoadImage(string nIdx)
+        private Bitmap LoadImage(string szFileName)
 		{
             Bitmap bmp = null;
             try
 			{
                 string filename = null;
-                filename = GlobalConstants.APP_PATH + "/res/" + nIdx;
+                filename = GlobalConstants.APP_PATH + "/res/" + szFileName;
                 bmp = new Bitmap(filename);
             }
             catch (System.Exception ex)
@@ -1840,16 +1840,16 @@ namespace DDR
 		}
 
 		/**
-		 * <summary>StateEngine.LoadPartsImage(String nIdx)</summary>
+		 * <summary>StateEngine.LoadPartsImage(String szFileName)</summary>
 		 *
 		 * Loads a parts image into an existing image buffer.
 		 */
-		private void LoadPartsImage(String nIdx) 
+		private void LoadPartsImage(String szFileName) 
         {
             int ix = 0;
             for (; ix < 33; ix++ )
-				if(nIdx == GlobalConstants.ALLIMAGEFILEREFS[ix]) break;
-            if (nPopn_imParts[ix] == null) nPopn_imParts[ix] = LoadImage(nIdx);
+				if(szFileName == GlobalConstants.ALLIMAGEFILEREFS[ix]) break;
+            if (nPopn_imParts[ix] == null) nPopn_imParts[ix] = LoadImage(szFileName);
         }
 
 		/**
@@ -2020,18 +2020,18 @@ namespace DDR
 				LoadGameBackground();
 
                 // Port-land support
-                int asis;
+                int nArrowHeight;
                 if (!DDR.bPotrait)
                 {
                     GlobalConstants.ARROW_START_OFFSET = -35;
-                    asis = nDbWidth + GlobalConstants.ARROW_START_OFFSET;
+                    nArrowHeight = nDbWidth + GlobalConstants.ARROW_START_OFFSET;
                 }
                 else { 
                     GlobalConstants.ARROW_START_OFFSET = 5;
-                    asis = nDbHeight + GlobalConstants.ARROW_START_OFFSET;
+                    nArrowHeight = nDbHeight + GlobalConstants.ARROW_START_OFFSET;
                 }
                 reg = DDR.ddrGraphics.Clip;
-                regclip = new Region(new Rectangle(Convert.ToInt32(DDR.ddrGraphics.ClipBounds.X), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Y), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Width), asis));
+                regclip = new Region(new Rectangle(Convert.ToInt32(DDR.ddrGraphics.ClipBounds.X), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Y), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Width), nArrowHeight));
             } catch (System.Exception) {
                 ErrorHandler.DisplayErrorMsg(ErrorHandler.EErrCode.errSystemError);
             }
@@ -2825,7 +2825,7 @@ namespace DDR
 						if (bRedrawMenu) DrawResultsBackground(g, nMenuDX, initialDrawY, nMenuWidth, nMenuScrollDistance);
 						sb = sb.Remove(0, sb.Length);
                         int lIdx = nMenu[j];
-						if (!nArrayFilled) nWidthMenuItem = nMenuItemWidths[itemCount++] = bitmapFont.StringWidth(FileManager.szString[lIdx]);
+						if (!bArrayFilled) nWidthMenuItem = nMenuItemWidths[itemCount++] = bitmapFont.StringWidth(FileManager.szString[lIdx]);
 						DrawHighlightedString(g, FileManager.szString[lIdx], nMenuDX, initialDrawY, GlobalConstants.TOP | GlobalConstants.LEFT, nCurrentMenuItem == j);
                         if (lIdx == 48) sb.Append(FileManager.szString[51 + resData[((int)SaveBufferOffsets.FILE_SETTINGS_DIFF)]]);
 						else if (lIdx == 49) sb.Append(FileManager.szString[resData[(int)SaveBufferOffsets.FILE_SETTINGS_CONFIRM] == 1 ? 55 : 56]);
@@ -2864,7 +2864,7 @@ namespace DDR
 			}
             nSEndY = initialDrawY;
             
-			if (nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES && nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES) nArrayFilled = true;
+			if (nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES && nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES) bArrayFilled = true;
 			if (bScrollMenu)
 			{
                 if (nMenuScrollStartIndex > 0) DrawArrow(g, nMenuDX + nMenuWidth / 2, nMenuDY, 2, 9, Color.White);
@@ -2936,17 +2936,17 @@ namespace DDR
 					g.SetColor(Color.Black);
                     g.FillRect(dx + 1, dy, nW - 2, bitmapFont.GetHeight() * 2);
 				}
-				string tempy = FileManager.szString[32].ToLower();
-                string tempn = FileManager.szString[33].ToLower();
-				int sx = nDBWidth / 2 - bitmapFont.StringWidth(tempy)/2;
-				nStartXConformation = sx;
-                nStartYConformation = dy;
-                nWidthConformation[0] = bitmapFont.StringWidth(tempy);
-                nWidthConformation[1] = bitmapFont.StringWidth(tempn);
-                DrawHighlightedString(g, tempy, sx, dy, GlobalConstants.TOP | GlobalConstants.LEFT, nDialogSelectionIndex == 0);
-                sx = nDBWidth / 2 - bitmapFont.StringWidth(tempn) / 2;
+				string szYes = FileManager.szString[32].ToLower();
+                string szNo = FileManager.szString[33].ToLower();
+				int sx = nDBWidth / 2 - bitmapFont.StringWidth(szYes)/2;
+				nStartXConfirmation = sx;
+                nStartYConfirmation = dy;
+                nWidthConfirmation[0] = bitmapFont.StringWidth(szYes);
+                nWidthConfirmation[1] = bitmapFont.StringWidth(szNo);
+                DrawHighlightedString(g, szYes, sx, dy, GlobalConstants.TOP | GlobalConstants.LEFT, nDialogSelectionIndex == 0);
+                sx = nDBWidth / 2 - bitmapFont.StringWidth(szNo) / 2;
                 dy += bitmapFont.GetHeight();
-                DrawHighlightedString(g, tempn, sx, dy, GlobalConstants.TOP | GlobalConstants.LEFT, nDialogSelectionIndex == 1);
+                DrawHighlightedString(g, szNo, sx, dy, GlobalConstants.TOP | GlobalConstants.LEFT, nDialogSelectionIndex == 1);
 			}
 		}
 
