@@ -134,9 +134,9 @@ namespace DDR {
                     int gStart = startColor.G;
                     int bStart = startColor.B;
 
-                    int rEnd = (int)((int)endColor.R - (int)rStart);
-                    int gEnd = (int)((int)endColor.G - (int)gStart);
-                    int bEnd = (int)((int)endColor.B - (int)bStart);
+                    int rEnd = endColor.R - rStart;
+                    int gEnd = endColor.G - gStart;
+                    int bEnd = endColor.B - bStart;
 
                     int centerPos = (height - 4) / 2;
 
@@ -167,7 +167,7 @@ namespace DDR {
                     }
 
                     Bitmap tempImg = new Bitmap(imgCache[curCachePosition]);
-                    ((Bitmap)imgCache[curCachePosition]).Dispose();
+                    imgCache[curCachePosition].Dispose();
                     imgCache[curCachePosition] = new Bitmap(tempImg);
 
                     if (y < 0)

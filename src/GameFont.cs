@@ -107,7 +107,7 @@ namespace DDR
             try
             {
                 fontImage = null;
-                fontImage = (Image)fImage;
+                fontImage = fImage;
                 fontFileStream = new StreamReader(GlobalConstants.APP_PATH + "/res/" + "font.png");
                 LoadFontImagePixels();
             }
@@ -224,7 +224,7 @@ namespace DDR
                     System.IO.MemoryStream MS = new System.IO.MemoryStream(fontRGBData);
                     Bitmap img = new Bitmap(MS);
                     fontImage.Dispose();
-                    fontImage = new Bitmap((Image)img);
+                    fontImage = new Bitmap(img);
                 }
 
                 textColor = Tcolor;

@@ -237,7 +237,7 @@ namespace DDR
 
             try
             {
-                g.DrawString(s, currentFont, new System.Drawing.SolidBrush(GameGraphics.currentColor), float.Parse(x.ToString()), float.Parse(y.ToString()));
+                g.DrawString(s, currentFont, new System.Drawing.SolidBrush(GameGraphics.currentColor), x, y);
 
 
             }
@@ -363,7 +363,7 @@ namespace DDR
                 {
                     return;
                 }
-                g.DrawString(s, currentFont, new System.Drawing.SolidBrush(GameGraphics.currentColor), float.Parse(x.ToString()), float.Parse(y.ToString()));
+                g.DrawString(s, currentFont, new System.Drawing.SolidBrush(GameGraphics.currentColor), x, y);
 
             }
             catch (Exception ex)
@@ -382,7 +382,7 @@ namespace DDR
                 {
                     return;
                 }
-                g.DrawString(s.Substring(offset, len), currentFont, new System.Drawing.SolidBrush(GameGraphics.currentColor), float.Parse(x.ToString()), float.Parse(y.ToString()));
+                g.DrawString(s.Substring(offset, len), currentFont, new System.Drawing.SolidBrush(GameGraphics.currentColor), x, y);
 
 
             }

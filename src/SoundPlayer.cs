@@ -6,8 +6,8 @@ namespace DDR
     class SoundPlayer
     {
         public static long S_nPlayEventTime = 0;
-        public static int  S_nSoundCommand = (int)S_Command.NONE;
-        public static int S_nMusicCommand = (int)S_Command.NONE;
+        public static int  S_nSoundCommand = S_Command.NONE;
+        public static int S_nMusicCommand = S_Command.NONE;
         public static int S_nQueuedMusic;
         public static bool S_bQueuedLoopMusic = false;
         public static int S_nMusic;
@@ -42,8 +42,8 @@ namespace DDR
         }
         static void S_ResetVariables()
         {
-            S_nMusicCommand = (int)S_Command.NONE;
-            S_nSoundCommand = (int)S_Command.NONE;
+            S_nMusicCommand = S_Command.NONE;
+            S_nSoundCommand = S_Command.NONE;
             S_nQueuedMusic = -1;
             S_bQueuedLoopMusic = false;
             S_nMusic = -1;
@@ -55,7 +55,7 @@ namespace DDR
         public static void S_PlayMusic(int nMusic, bool bLoopMusic)
         {
             S_nPlayEventTime = 0;
-            S_nMusicCommand = (int)S_Command.PLAY_MUSIC;
+            S_nMusicCommand = S_Command.PLAY_MUSIC;
 
             S_nQueuedMusic = nMusic;
             S_bQueuedLoopMusic = bLoopMusic;
@@ -63,26 +63,26 @@ namespace DDR
 
         public static void S_StopMusic()
         {
-            S_nMusicCommand = (int)S_Command.STOP_MUSIC;
+            S_nMusicCommand = S_Command.STOP_MUSIC;
             S_nQueuedMusic = -1;
         }
 
         public static void S_Mute(bool bMute)
         {
             if (S_isMuted != bMute)
-                S_nSoundCommand = (bMute ? (int)S_Command.MUTE : (int)S_Command.UNMUTE);
+                S_nSoundCommand = (bMute ? S_Command.MUTE : S_Command.UNMUTE);
         }
 
         public static void S_SetVolumeLevel(int volumeLevel)
         {
-            S_nSoundCommand = (int)S_Command.SET_VOLUME;
+            S_nSoundCommand = S_Command.SET_VOLUME;
             S_oldVolumeLevel = S_curVolumeLevel;
             S_curVolumeLevel = volumeLevel;
         }
 
         public static void S_ResetSound()
         {
-            S_nSoundCommand = (int)S_Command.RESET_SOUND;
+            S_nSoundCommand = S_Command.RESET_SOUND;
         }
         public static void S_UpdateSound()
         {
@@ -99,33 +99,33 @@ namespace DDR
                     }
                 }
             }
-            if (S_nSoundCommand == (int)S_Command.MUTE)
+            if (S_nSoundCommand == S_Command.MUTE)
             {
                 S_SystemMute(true);
-                S_nSoundCommand = (int)S_Command.NONE;
+                S_nSoundCommand = S_Command.NONE;
             }
-            else if (S_nSoundCommand == (int)S_Command.UNMUTE)
+            else if (S_nSoundCommand == S_Command.UNMUTE)
             {
                 S_SystemMute(false);
-                S_nSoundCommand = (int)S_Command.NONE;
+                S_nSoundCommand = S_Command.NONE;
             }
-            else if (S_nSoundCommand == (int)S_Command.SET_VOLUME)
+            else if (S_nSoundCommand == S_Command.SET_VOLUME)
             {
                 S_SystemSetVolume();
-                S_nSoundCommand = (int)S_Command.NONE;
+                S_nSoundCommand = S_Command.NONE;
             }
-            else if (S_nSoundCommand == (int)S_Command.RESET_SOUND)
+            else if (S_nSoundCommand == S_Command.RESET_SOUND)
             {
                 S_SystemStopMusic();
                 S_ResetVariables();
-                S_nSoundCommand = (int)S_Command.NONE;
+                S_nSoundCommand = S_Command.NONE;
             }
             else
             {
                 switch (S_nMusicCommand)
                 {
 
-                    case (int)S_Command.PLAY_MUSIC:
+                    case S_Command.PLAY_MUSIC:
                         if (sndManager == null)
                         {
                             S_SystemPlayMusic( true);
@@ -146,13 +146,13 @@ namespace DDR
                         }
                         break;
 
-                    case (int)S_Command.STOP_MUSIC:
+                    case S_Command.STOP_MUSIC:
                         S_SystemStopMusic();
                         S_isPlaying = false;
 
                         break;
                 }
-                S_nMusicCommand = (int)S_Command.NONE;
+                S_nMusicCommand = S_Command.NONE;
                 S_nQueuedMusic = -1;
             }
         }

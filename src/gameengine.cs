@@ -340,7 +340,7 @@ namespace DDR
             
             PaintState(DDR.ddrGraphics);
 
-            ((Control)theDDR).Refresh();
+            theDDR.Refresh();
 
             // Update sound
             SoundPlayer.S_UpdateSound();
@@ -1128,7 +1128,7 @@ namespace DDR
                             DrawMenu(nDbGraphics);
 							sb = sb.Remove(0, sb.Length);
                             int localTemp = nMenu[nCurrentMenuItem];
-                            if (localTemp == 48) sb.Append(FileManager.szString[57 + (int)resData[((int)SaveBufferOffsets.FILE_SETTINGS_DIFF)]]);
+                            if (localTemp == 48) sb.Append(FileManager.szString[57 + resData[((int)SaveBufferOffsets.FILE_SETTINGS_DIFF)]]);
                             else if (localTemp == 49) sb.Append(FileManager.szString[61]);
                             else if (localTemp == 50) sb.Append(FileManager.szString[62]);
                             else if (localTemp == 65) { sb.Append(FileManager.szString[27].ToLower()).Append(" "); AppendNumberString(sb, nMusicHighScore, 9); }
@@ -2059,7 +2059,7 @@ namespace DDR
             deleteTime = (33 * (delayTime - (delayTime / 5) * nPopnSpeed)) / 184;
             asiSpd = 12058624 / (delayTime - (delayTime / 5) * nPopnSpeed);
 
-            nAsiRawDataPtr = (int)(asiRawData[98] & 0xff);
+            nAsiRawDataPtr = asiRawData[98] & 0xff;
             nAsiRawDataPtr += 99;
 
             int nidx = nAsiRawDataPtr;
@@ -2653,7 +2653,7 @@ namespace DDR
                 sh = nArrowDrawAreaDOWN - y;
                 lim = sh;
             }
-            DrawSubImage(g, nPopn_imParts[(int)GlobalConstants.IM_POP_SRC[dir, pattern, 6]], s + GlobalConstants.ARROWXPOS, cy, GlobalConstants.IM_POP_SRC[dir, pattern, 2], ay, GlobalConstants.IM_POP_SRC[dir, pattern, 4], sh, true);
+            DrawSubImage(g, nPopn_imParts[GlobalConstants.IM_POP_SRC[dir, pattern, 6]], s + GlobalConstants.ARROWXPOS, cy, GlobalConstants.IM_POP_SRC[dir, pattern, 2], ay, GlobalConstants.IM_POP_SRC[dir, pattern, 4], sh, true);
         }
 
 		/*
