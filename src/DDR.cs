@@ -79,9 +79,9 @@ namespace DDR
 				displayMode = DisplayMode.Simple;
 
 			if (displayMode == DisplayMode.Portrait)
-				bPotrait = bPotrait = true;
+				bPotrait = true;
 			else
-				bPotrait = bPotrait = false;
+				bPotrait = false;
             
 			return displayMode;
 		}
@@ -172,7 +172,6 @@ namespace DDR
 			}
 			catch(Exception e)
 			{
-				string strError = e.Message.ToString();
 			}
 		}
         public void SysExt(object[] obj)
@@ -218,8 +217,6 @@ namespace DDR
 		{	
 			softKeyPressed = true;
 			DateTime currTime = DateTime.Now;
-			TimeSpan ts = currTime - previousTime;
-			long diff = (long)ts.TotalMilliseconds;
 			previousTime = currTime;
 			lastPressedTime = StateEngine.CurrentTimeMillis();
 			this.firstKey = false;
@@ -280,7 +277,6 @@ namespace DDR
 			}
 			catch(Exception ex) 
 			{
-				string errString = ex.Message.ToString();
 			}				
 		}
 
@@ -317,7 +313,6 @@ namespace DDR
                 }
                 catch(Exception ex1)
                 {
-                    string strErr= ex1.Message.ToString();
                 }
                             
                             }                            
@@ -452,8 +447,6 @@ namespace DDR
 			}
 			
 			DateTime currTime = DateTime.Now;
-			TimeSpan ts = currTime - previousTime;
-			long diff = (long)ts.TotalMilliseconds;
 			previousTime = currTime;
 			lastPressedTime = StateEngine.CurrentTimeMillis();
 			this.firstKey = false;
@@ -514,7 +507,6 @@ namespace DDR
 			}
 			catch(Exception ex) 
 			{
-				string errString = ex.Message.ToString();
 			}				
             softKeyPressed = false;
         }

@@ -64,7 +64,6 @@ namespace DDR
 			}
 			catch(Exception e)
 			{
-				string strErr = e.Message.ToString();
 			}
 			
 		}
@@ -90,7 +89,6 @@ namespace DDR
 			}
 			catch(Exception e)
 			{
-				string strErr = e.Message.ToString();
 			}
 			
 		}

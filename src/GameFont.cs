@@ -106,7 +106,6 @@ namespace DDR
         {
             try
             {
-                fontImage = null;
                 fontImage = fImage;
                 fontFileStream = new StreamReader(GlobalConstants.APP_PATH + "/res/" + "font.png");
                 LoadFontImagePixels();
@@ -695,7 +694,6 @@ namespace DDR
         {
             try
             {
-                String tmp = String.Empty;
                 ImageAttributes imageAtt = new ImageAttributes();
                 imageAtt.SetColorKey(Color.Black, Color.Black);
                 g.DrawTransparentImage(fontImage, x, y, charX, charY, width, height, imageAtt, 0);
@@ -712,9 +710,6 @@ namespace DDR
         {
             try
             {
-                String tmp = String.Empty;
-                ImageAttributes imageAtt = new ImageAttributes();
-                imageAtt.SetColorKey(Color.Black, Color.Black);
                 g.DrawImage(fontImage, x, y, charX, charY, width, height);
             }
             catch (Exception)

@@ -148,7 +148,6 @@ namespace DDR
                 }
                 catch (Exception ex)
                 {
-                    String mes = ex.ToString();
                 }
                 finally
                 {

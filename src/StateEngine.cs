@@ -386,8 +386,7 @@ namespace DDR
 
 		public bool CheckGameKeys(int index)
 		{
-			bool result = ProcessKey((int)gameKeys[index]) || ProcessKey((int)gameKeys[index+4]);
-			return result;			
+			return ProcessKey((int)gameKeys[index]) || ProcessKey((int)gameKeys[index+4]);
 		}
 		/*
 		 * END OF KEY COLLECTION FUNCTION
@@ -777,7 +776,6 @@ namespace DDR
 						tempWordIndices[i, j] = wordIndices[i, j];
 				}
 
-				wordIndices = null;
 				wordIndices = tempWordIndices;
 			}
 			wordIndices[wordsIndex, LINE_START] = wordIndex;
@@ -822,7 +820,6 @@ namespace DDR
 							tempLines[i, j] = lines[i, j];
 					}
 
-				    lines = null;
 					lines = tempLines;
 				}
 				lines[linesIndex, LINE_START] = nextLineStartIndex;
@@ -1360,8 +1357,7 @@ namespace DDR
 		{
 			bool bPaint = false;
 			int point_y, point_yb;
-			int nState = nCurrentState;
-			switch (nState)
+			switch (nCurrentState)
 			{
 				case STATE_CONFIRMMENU:
 
@@ -1427,8 +1423,7 @@ namespace DDR
 			if (szCacheCommand != null)
 			{
 				String szCommand = szCacheCommand;
-				int nState = nCurrentState;
-				switch (nState)
+				switch (nCurrentState)
 				{
 					case STATE_CONFIRMMENU:
 					{

@@ -1426,7 +1426,6 @@ namespace DDR
                 sGraphics.FillRect(0, nCanvasHeight, GetWidth(), GetHeight() - nCanvasHeight);
                 if (drawSoftKeys[0] != null)
                 {
-                    int w1 = softKeyFont.StringWidth(drawSoftKeys[0]);
                     softKeyFont.DrawString(sGraphics, drawSoftKeys[0], 2, nCanvasHeight, GlobalConstants.TOP | GlobalConstants.LEFT, false);
                 }
                 if (drawSoftKeys[1] != null)
@@ -1478,7 +1477,6 @@ namespace DDR
                 }
                 catch (Exception ex)
                 {
-                    string s = ex.Message.ToString();
                 }
             }			
 		}
@@ -1516,7 +1514,6 @@ namespace DDR
 		 */
 		public bool HandleSoftKeyCommand()
         {
-            bool processed = false;
             if (!base.HandleSoftKeyCommand())
             {
                 switch(nCurrentState)
@@ -1699,7 +1696,6 @@ namespace DDR
             }
             catch (System.Exception ex)
             {
-                string s = ex.Message.ToString();
             }
 		}
 
@@ -1807,13 +1803,10 @@ namespace DDR
             Bitmap bmp = null;
             try
 			{
-                string filename = null;
-                filename = GlobalConstants.APP_PATH + "/res/" + szFileName;
-                bmp = new Bitmap(filename);
+                bmp = new Bitmap(GlobalConstants.APP_PATH + "/res/" + szFileName);
             }
             catch (System.Exception ex)
 			{
-				string s = ex.Message.ToString();
 			}
 			return bmp;
         }
@@ -1834,7 +1827,6 @@ namespace DDR
 				}
 				catch(Exception ex)
 				{
-					string s = ex.Message.ToString();
 				}
 			}
 		}
@@ -1954,7 +1946,6 @@ namespace DDR
 			}
 			catch (System.Exception ex)
 			{
-				string s = ex.Message.ToString();
 			}
             nMusicNameLen = bitmapFont.StringWidth(this.musicName.ToString());
             nMusicHighScore = ((resData[((int)SaveBufferOffsets.FILE_SETTINGS_SCORE + (nCurMusicIndex * 4))] & 0xff) << 24) | ((resData[((int)SaveBufferOffsets.FILE_SETTINGS_SCORE + (nCurMusicIndex * 4) + 1)] & 0xff) << 16) | ((resData[((int)SaveBufferOffsets.FILE_SETTINGS_SCORE + (nCurMusicIndex * 4) + 2)] & 0xff) << 8) | (resData[((int)SaveBufferOffsets.FILE_SETTINGS_SCORE + (nCurMusicIndex * 4) + 3)] & 0xff);
@@ -2637,21 +2628,17 @@ namespace DDR
             int cy = y;
             int ay = GlobalConstants.IM_POP_SRC[dir, pattern, 3];
             int sh = GlobalConstants.IM_POP_SRC[dir, pattern, 5];
-            int ady = 0;
-            int lim = GlobalConstants.IM_POP_SRC[dir, pattern, 5];
             if (y < nArrowDrawAreaUP) // clip at the upper draw area
 			{
 				if (nArrowDrawAreaUP - y > GlobalConstants.IM_POP_SRC[dir, pattern, 5]) return;
                 ay += nArrowDrawAreaUP - y;
                 sh -= nArrowDrawAreaUP - y;
                 cy = nArrowDrawAreaUP;
-                ady += nArrowDrawAreaUP - y;
             }
             else if (nArrowDrawAreaDOWN - y < GlobalConstants.IM_POP_SRC[dir, pattern, 5])
             {
                 if (nArrowDrawAreaDOWN - y < 0) return;
                 sh = nArrowDrawAreaDOWN - y;
-                lim = sh;
             }
             DrawSubImage(g, nPopn_imParts[GlobalConstants.IM_POP_SRC[dir, pattern, 6]], s + GlobalConstants.ARROWXPOS, cy, GlobalConstants.IM_POP_SRC[dir, pattern, 2], ay, GlobalConstants.IM_POP_SRC[dir, pattern, 4], sh, true);
         }
