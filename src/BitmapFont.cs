@@ -98,7 +98,7 @@ namespace DDR {
                     int image_width = width + off * 2;
                     int image_height = height + off * 2;
 
-                    if (curCachePosition == 50)
+                    if (curCachePosition == GlobalConstants.NUMCACHED)
                         return;
 
                     GameGraphics tempgr = new GameGraphics();

@@ -546,12 +546,12 @@ namespace DDR
             int nMenuStartY=theGameEngine.nMenuDY+((theGameEngine.nMenuWindowArea - theGameEngine.nMenuAbsoluteArea)/2);
             int nTempScrollDistance=theGameEngine.nMenuScrollDistance;
            
-            if(theGameEngine.nMenuType == 0)
+            if(theGameEngine.nMenuType == (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES)
             {
             	startX = theGameEngine.nMenuDX+theGameEngine.nMenuWidth/2-theGameEngine.maxTitleBoxWidth/2;
             	endX=startX+theGameEngine.maxTitleBoxWidth;
            	}
-           	else if(theGameEngine.nMenuType == 2)
+           	else if(theGameEngine.nMenuType == (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES)
            	{
             	startX=theGameEngine.nStartx;
             	endX = startX + theGameEngine.nWidthMenuItem;
@@ -568,7 +568,7 @@ namespace DDR
             int nItemCount=theGameEngine.nMenuScrollLength;
 
             int nMenuEndY=StateEngine.ZERO;            
-           	if(theGameEngine.nMenuType == 0)
+           	if(theGameEngine.nMenuType == (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES)
            	{
             	nMenuStartY=theGameEngine.nSStartY;
             	yRight=nTempScrollDistance+nMenuStartY;
@@ -581,7 +581,7 @@ namespace DDR
             	yRight=nTempScrollDistance+nMenuStartY;
            	}
 
-            if(theGameEngine.nMenuType != 0 && theGameEngine.nMenuType != 2)
+            if(theGameEngine.nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES && theGameEngine.nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES)
             {
                 nTempScrollDistance=theGameEngine.bitmapFont.GetFontHeight();
                 fontGap=Math.Abs(theGameEngine.nMenuScrollDistance-nTempScrollDistance);
@@ -623,7 +623,7 @@ namespace DDR
             		yRight+=nTempScrollDistance + fontGap;
             	}
             	
-            	if((lastIndex < StateEngine.ZERO)|| (theGameEngine.nMenuType != 0 && theGameEngine.nMenuType != 2 
+            	if((lastIndex < StateEngine.ZERO)|| (theGameEngine.nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES && theGameEngine.nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES 
 					&& clickX > theGameEngine.nMenuItemWidths[lastIndex]))
                 return;
                 
@@ -644,7 +644,7 @@ namespace DDR
 
 				    nLastItemSelected=StateEngine.nCurrentMenuItem = lastIndex;
 
-               	if(theGameEngine.nMenuType == 0 || theGameEngine.nMenuType == 2)
+               	if(theGameEngine.nMenuType == (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES || theGameEngine.nMenuType == (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES)
 				    theGameEngine.bArrayFilled=false;
             }
         }

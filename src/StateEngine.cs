@@ -10,7 +10,7 @@ namespace DDR
 	public class StateEngine
 	{
 		private const int STATE_CONFIRMMENU = -8;
-		private const int STATE_EXIT = -9;
+		protected const int STATE_EXIT = -9;
 
 		// Field indices of the word table (start, type, length, tag code, tag value)
 		// and of the line table (start, end, height, ignore, alignment widths).
@@ -36,10 +36,10 @@ namespace DDR
 		private const int TEXT_CODE_WIDTH = 5;
 		private const int TEXT_CODE_INVALID_TAG = 6;
 
-		private const int ARROW_DOWN = 0;
-		private const int ARROW_LEFT = 1;
-		private const int ARROW_UP = 2;
-		private const int ARROW_RIGHT = 3;
+		protected const int ARROW_DOWN = 0;
+		protected const int ARROW_LEFT = 1;
+		protected const int ARROW_UP = 2;
+		protected const int ARROW_RIGHT = 3;
 
 		private const long MENU_SCROLL_DELAY = 200;
 		private const int DB_MAX_WIDTH = 340;
@@ -300,7 +300,7 @@ namespace DDR
 					gfConfirmFont.SetTextColor(Color.White);
 
 					// Setup the menu buttons.
-					SetMenu(0, 13);
+					SetMenu(SOFTKEY_LEFT, (int)MenuStates.MENU_ALL);
 				break;
 
 			}
@@ -412,7 +412,7 @@ namespace DDR
 			{
 				case STATE_CONFIRMMENU:
 				{
-					U_UpdateMenuControl(37, 39);
+					U_UpdateMenuControl((int) Keys.Left, (int) Keys.Right);
 
 					if (ProcessKey((int) Keys.Enter) || ProcessKey((int) Keys.D5))
 						ActivateConfirmMenu();
@@ -1392,7 +1392,7 @@ namespace DDR
 
 		public void SetMenu(int s1, int s2)
 		{
-			if(s1 == 13)
+			if(s1 == (int)MenuStates.MENU_ALL)
 			{
 				int temp = s2;
 				s2 = s1;

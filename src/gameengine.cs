@@ -531,13 +531,13 @@ namespace DDR
 					case 3: // LoadSettings
 						break;
 					case 4: // Top level menu initialize
-                        SetMenu(13, 13);
+                        SetMenu((int)MenuStates.MENU_ALL, (int)MenuStates.MENU_ALL);
                         if (!bIsInitialising) SetProgressScale(3);
                         DeleteAllPartsImage();
                         nCurImgIndex = 0;
 						break;
 					case 6: // Splash with confirmation state
-                        if (bIsDialogActive) DisplayConfirmDialog(-9); else SetMenu((int)CurrentMenuState.MENUSTATE_SPLASHSCREEN, (int)MenuStates.MENU_ALL);
+                        if (bIsDialogActive) DisplayConfirmDialog(STATE_EXIT); else SetMenu((int)CurrentMenuState.MENUSTATE_SPLASHSCREEN, (int)MenuStates.MENU_ALL);
                         bIsInitialising = false;
 						break;
 					case 8: // Main menu initialize
@@ -616,7 +616,7 @@ namespace DDR
                         nScrollDrawCounter = nCanvasWidth / 2 - bitmapFont.StringWidth(musicName.ToString()) / 2;
 						break;
 					case 15: // BG download progress state
-                        SetMenu(13, 13);
+                        SetMenu((int)MenuStates.MENU_ALL, (int)MenuStates.MENU_ALL);
                         SetProgressScale(26);
                         nCurImgIndex = 0;
 						break;
@@ -636,7 +636,7 @@ namespace DDR
 						break;
 					case 23: // result check & music play stop
                         SoundPlayer.S_ResetSound();
-                        SetMenu(13, 13);
+                        SetMenu((int)MenuStates.MENU_ALL, (int)MenuStates.MENU_ALL);
                         nCurrentTime = CurrentTimeMillis();
                         CheckResult();
 						break;
@@ -905,7 +905,7 @@ namespace DDR
 					case 29: // results1 view state
                         if (nFrameCount > 84 && nPopn_gameResult != 3)
                         {
-                            if (ProcessKey(37) || ProcessKey(39) || ProcessKey(52) || ProcessKey(54))
+                            if (ProcessKey((int)KeyList.LEFT) || ProcessKey((int)KeyList.RIGHT) || ProcessKey((int)KeyList.NUMERAL4) || ProcessKey((int)KeyList.NUMERAL6))
                             {
                                 bRetrySelected = !bRetrySelected;
                                 bQueueRedrawMenu = true;
@@ -1520,7 +1520,7 @@ namespace DDR
                 {
                     case 6: // splash screen
                         if (szCacheCommand.Equals(GlobalConstants.SOFTKEYLABELS[0])) ActivateConfirmDialog();
-                        if (szCacheCommand.Equals(GlobalConstants.SOFTKEYLABELS[2])) DisplayConfirmDialog(-9);
+                        if (szCacheCommand.Equals(GlobalConstants.SOFTKEYLABELS[2])) DisplayConfirmDialog(STATE_EXIT);
                         break;
                     case 8: // menus
                     case 9:
@@ -1545,7 +1545,7 @@ namespace DDR
                     case 7: // pause
                         if (szCacheCommand.Equals(GlobalConstants.SOFTKEYLABELS[1]))
                         {
-                            SetMenu(13, 13);
+                            SetMenu((int)MenuStates.MENU_ALL, (int)MenuStates.MENU_ALL);
                             PopState();
                         }
                         break;
@@ -1749,7 +1749,7 @@ namespace DDR
             }
             else if (tempMenuState == 43) // EXIT
             {
-                if (lastProcessedKey != (int)KeyList.LEFT && lastProcessedKey != (int)KeyList.NUMERAL4 && lastProcessedKey != (int)KeyList.RIGHT && lastProcessedKey != (int)KeyList.NUMERAL6) DisplayConfirmDialog(-9);
+                if (lastProcessedKey != (int)KeyList.LEFT && lastProcessedKey != (int)KeyList.NUMERAL4 && lastProcessedKey != (int)KeyList.RIGHT && lastProcessedKey != (int)KeyList.NUMERAL6) DisplayConfirmDialog(STATE_EXIT);
             }
             // Misc selectables
             else if (tempMenuState == 48)
@@ -2830,7 +2830,7 @@ namespace DDR
                                 nLArrowDimension[3] = initialDrawY + bitmapFont.GetHeight();
                                 nLArrowDimension[4] = tmpX;
                                 nLArrowDimension[5] = initialDrawY + bitmapFont.GetHeight() + 9;
-                                DrawArrow(g, tmpX, initialDrawY + bitmapFont.GetHeight() + bitmapFont.GetHeight() / 3, 1, 9, Color.White);
+                                DrawArrow(g, tmpX, initialDrawY + bitmapFont.GetHeight() + bitmapFont.GetHeight() / 3, ARROW_LEFT, 9, Color.White);
 							}
 							DrawHighlightedString(g, sb.ToString(), tmpX, initialDrawY + bitmapFont.GetHeight(), GlobalConstants.TOP | GlobalConstants.LEFT, nCurrentMenuItem == j);
 							tmpX += bitmapFont.StringWidth(sb.ToString()) - 2;
@@ -2842,7 +2842,7 @@ namespace DDR
                                 nRArrowDimension[3] = initialDrawY + bitmapFont.GetHeight();
                                 nRArrowDimension[4] = tmpX;
                                 nRArrowDimension[5] = initialDrawY + bitmapFont.GetHeight() + 9;
-                                DrawArrow(g, tmpX, initialDrawY + bitmapFont.GetHeight() + bitmapFont.GetHeight() / 3, 3, 9, Color.White);
+                                DrawArrow(g, tmpX, initialDrawY + bitmapFont.GetHeight() + bitmapFont.GetHeight() / 3, ARROW_RIGHT, 9, Color.White);
 							}
 
 						}
@@ -2854,8 +2854,8 @@ namespace DDR
 			if (nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_SCROLLBOXES && nMenuType != (int)CurrentMenuScrollState.MENUSCROLLSTATE_BOTTOMBOXES) bArrayFilled = true;
 			if (bScrollMenu)
 			{
-                if (nMenuScrollStartIndex > 0) DrawArrow(g, nMenuDX + nMenuWidth / 2, nMenuDY, 2, 9, Color.White);
-                if (nMenuScrollStartIndex + nMenuScrollLength < nCurrentMenuLength - 1) DrawArrow(g, nMenuDX + nMenuWidth / 2, nMenuDY + nMenuHeight - 9, 0, 9, Color.White);
+                if (nMenuScrollStartIndex > 0) DrawArrow(g, nMenuDX + nMenuWidth / 2, nMenuDY, ARROW_UP, 9, Color.White);
+                if (nMenuScrollStartIndex + nMenuScrollLength < nCurrentMenuLength - 1) DrawArrow(g, nMenuDX + nMenuWidth / 2, nMenuDY + nMenuHeight - 9, ARROW_DOWN, 9, Color.White);
             }
 			g.PopClip();
 		}
