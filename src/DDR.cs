@@ -180,8 +180,6 @@ namespace DDR
 				clientDC.Dispose();
 			if(BackBuffer != null)
 				BackBuffer.Dispose();
-			if(BackBuffer != null)
-				BackBuffer.Dispose();
 			theGameEngine.Cleanup();
 			Application.DoEvents();
 			Application.Exit();
@@ -320,8 +318,6 @@ namespace DDR
                         {
                             if(clientDC != null)
 						clientDC.Dispose();
-					if(BackBuffer != null)
-						BackBuffer.Dispose();
 					if(BackBuffer != null)
 						BackBuffer.Dispose();
 
