@@ -99,7 +99,7 @@ namespace DDR {
                     int image_height = height + off * 2;
 
                     if (curCachePosition == GlobalConstants.NUMCACHED)
-                        return;
+                        curCachePosition = 0;
 
                     GameGraphics tempgr = new GameGraphics();
 
@@ -170,10 +170,8 @@ namespace DDR {
                     imgCache[curCachePosition].Dispose();
                     imgCache[curCachePosition] = new Bitmap(tempImg);
 
-                    if (y < 0)
-                        return;
-
-                    gr.DrawImage(imgCache[curCachePosition], x, y, anchor, true, Color.Black);
+                    if (y >= 0)
+                        gr.DrawImage(imgCache[curCachePosition], x, y, anchor, true, Color.Black);
 
                     CacheText(stringToDraw, image_width, image_height);
 

@@ -82,7 +82,7 @@ namespace DDR
 
                 bfontIndexArray = new byte[256];
                 for (int i = 0; i < 256; i++)
-                    bfontIndexArray[i] = 0;
+                    bfontIndexArray[i] = 255;
 
                 for (int i = 0; i < nnumChars; i++)
                 {
@@ -224,6 +224,8 @@ namespace DDR
                     Bitmap img = new Bitmap(MS);
                     fontImage.Dispose();
                     fontImage = new Bitmap(img);
+                    img.Dispose();
+                    MS.Dispose();
                 }
 
                 textColor = Tcolor;
@@ -312,7 +314,7 @@ namespace DDR
                 }
                 else
                 {
-                    nCharPosition = bfontIndexArray[ch] & 0xFF;
+                    nCharPosition = bfontIndexArray[ch & 0xFF] & 0xFF;
                     if (nCharPosition != 255)
                     {
                         int charDescIndex = nCharPosition * 7;
@@ -354,7 +356,7 @@ namespace DDR
                 if (font != null)
                 {
                     g = Graphics.FromImage(dummyBitmap);
-                    nWidth = (int)Math.Abs(g.MeasureString(Str, font).Width);
+                    nWidth = (int)Math.Abs(g.MeasureString(Str.Substring(start, len), font).Width);
                     g.Dispose();
                 }
                 else
@@ -514,9 +516,9 @@ namespace DDR
             try
             {
                 if ((anchor & GlobalConstants.RIGHT) != 0)
-                    x -= StringWidth(s);
+                    x -= SubstringWidth(s, offset, len);
                 else if ((anchor & GlobalConstants.HCENTER) != 0)
-                    x -= StringWidth(s) / 2;
+                    x -= SubstringWidth(s, offset, len) / 2;
 
                 if ((anchor & GlobalConstants.BOTTOM) != 0)
                     y -= GetHeight();
@@ -608,9 +610,9 @@ namespace DDR
             try
             {
                 if ((anchor & GlobalConstants.RIGHT) != 0)
-                    x -= StringWidth(s);
+                    x -= SubstringWidth(s, offset, len);
                 if ((anchor & GlobalConstants.HCENTER) != 0)
-                    x -= StringWidth(s) / 2;
+                    x -= SubstringWidth(s, offset, len) / 2;
 
                 if ((anchor & GlobalConstants.BOTTOM) != 0)
                     y -= GetHeight();
@@ -697,6 +699,7 @@ namespace DDR
                 ImageAttributes imageAtt = new ImageAttributes();
                 imageAtt.SetColorKey(Color.Black, Color.Black);
                 g.DrawTransparentImage(fontImage, x, y, charX, charY, width, height, imageAtt, 0);
+                imageAtt.Dispose();
             }
             catch (Exception)
             {
@@ -734,7 +737,10 @@ namespace DDR
                 fontRGBData = new byte[4096];
 
                 if (fontFileStream != null)
+                {
                     fontFileStream.BaseStream.Read(fontRGBData, 0, 4096);
+                    fontFileStream.Close();
+                }
             }
             catch (Exception)
             {

@@ -149,6 +149,21 @@ namespace DDR.Tests
 			return File.ReadAllText(szFile);
 		}
 
+		[DllImport("libc")]
+		private static extern int readlink(string szPath, byte[] buffer, int nSize);
+
+		// Whether this process holds the file open
+		public static bool IsOpen(string szFile)
+		{
+			byte[] buffer = new byte[4096];
+			for (int nFd = 0; nFd < 1024; nFd++)
+			{
+				int nLength = readlink("/proc/self/fd/" + nFd, buffer, buffer.Length);
+				if (nLength > 0 && System.Text.Encoding.UTF8.GetString(buffer, 0, nLength) == Path.GetFullPath(szFile)) return true;
+			}
+			return false;
+		}
+
 		// Settings.txt as the game saves it: the default volume and one byte set
 		public static void WriteSettings(int nOffset, int nValue)
 		{

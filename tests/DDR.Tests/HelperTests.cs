@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace DDR.Tests
@@ -27,6 +28,23 @@ namespace DDR.Tests
 			return -1;
 		}
 
+		private static BitmapFont LoadFont()
+		{
+			BitmapFont font = new BitmapFont();
+			font.LoadFontImage(GlobalConstants.APP_PATH + "/res/font.png");
+			font.LoadFontData("font.dat");
+			return font;
+		}
+
+		// Runs action on a thread of its own: false if it has not ended in 10 s, as when an error dialog waits for OK
+		private static bool EndsWithoutWaiting(Action action)
+		{
+			Thread thread = new Thread(() => action());
+			thread.IsBackground = true;
+			thread.Start();
+			return thread.Join(10000);
+		}
+
 		[Fact]
 		public void GraphicsDrawTranslatedAndAnchoredAndFontShadowsFallBehindTheText()
 		{
@@ -48,9 +66,7 @@ namespace DDR.Tests
 				Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(31, 33).ToArgb());
 				Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(35, 37).ToArgb());
 
-				BitmapFont font = new BitmapFont();
-				font.LoadFontImage(GlobalConstants.APP_PATH + "/res/font.png");
-				font.LoadFontData("font.dat");
+				BitmapFont font = LoadFont();
 				g.Translate(-5, -7);
 				gr.Clear(Color.Black);
 				font.DrawString(g, "l", 10, 10, GlobalConstants.TOP | GlobalConstants.LEFT, false);
@@ -59,6 +75,52 @@ namespace DDR.Tests
 				font.SetFontShadowOffset(3, 0);
 				font.DrawString(g, "l", 10, 10, GlobalConstants.TOP | GlobalConstants.LEFT, false);
 				Assert.Equal(nPlain, LeftmostLit(bmp));
+			}
+		}
+
+		[Fact]
+		public void FontsMeasureAndAnchorOnlyTheCharactersTheyDraw()
+		{
+			BitmapFont font = LoadFont();
+			Assert.False(Game.IsOpen(GlobalConstants.APP_PATH + "/res/font.png"));
+
+			// '$' is not in the font; a code above 255 is read by its low byte, as the drawing reads it
+			Assert.Equal(0, font.StringWidth("$"));
+			int nWidth = -1;
+			Assert.True(EndsWithoutWaiting(() => nWidth = font.CharWidth('\u0161')));
+			Assert.Equal(font.CharWidth('a'), nWidth);
+
+			// the second character alone, its right end at 30
+			using (Bitmap bmp = new Bitmap(40, 20))
+			using (Graphics gr = Graphics.FromImage(bmp))
+			{
+				gr.Clear(Color.Black);
+				GameGraphics g = new GameGraphics();
+				g.SetGraphics(gr, 0, 0, 40, 20);
+				font.DrawSubstring(g, "ll", 1, 1, 30, 5, GlobalConstants.TOP | GlobalConstants.RIGHT, false);
+				Assert.True(LeftmostLit(bmp) >= 30 - font.CharWidth('l'));
+			}
+
+			GameFont systemFont = new GameFont();
+			systemFont.LoadFontData("", 10f, FontStyle.Regular);
+			Assert.True(systemFont.SubstringWidth("llll", 0, 1) < systemFont.StringWidth("llll"));
+		}
+
+		[Fact]
+		public void BitmapTextIsCachedOffScreenAndPastTheCacheSize()
+		{
+			using (Bitmap bmp = new Bitmap(40, 20))
+			using (Graphics gr = Graphics.FromImage(bmp))
+			{
+				GameGraphics g = new GameGraphics();
+				g.SetGraphics(gr, 0, 0, 40, 20);
+				BitmapFont font = LoadFont();
+				// the game caches its texts by drawing them above the screen
+				font.DrawStringBitmap(g, "ready", 0, -100, Color.White, Color.White, Color.Gray, 1, GlobalConstants.TOP | GlobalConstants.LEFT);
+				Assert.True(font.IsStringCached("ready"));
+				for (int i = 0; i <= GlobalConstants.NUMCACHED; i++)
+					font.DrawStringBitmap(g, "score " + i, 0, 0, Color.White, Color.White, Color.Gray, 1, GlobalConstants.TOP | GlobalConstants.LEFT);
+				Assert.True(font.IsStringCached("score " + GlobalConstants.NUMCACHED));
 			}
 		}
 
