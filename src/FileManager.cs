@@ -17,7 +17,7 @@ namespace DDR
 			StreamReader objReader = null;
 			try
 			{
-				objReader = new StreamReader(GlobalConstants.APP_PATH + "/res/l1.txt");
+				objReader = new StreamReader(GlobalConstants.APP_PATH + "/res/l" + (languageIndex + 1) + ".txt");
 				szString = new string[167];
 				for(int nCount=StateEngine.ZERO;nCount<167;nCount++)
 				{
@@ -118,14 +118,16 @@ namespace DDR
 			StreamReader strmRdr=null;
 			try
 			{
+				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/" + filename);
+				streamLength = (int)strmRdr.BaseStream.Length;
                 if(streamLength <StateEngine.ONE_VALUE)
 				streamLength=StateEngine.N_1024*StateEngine.N_32;
-				strmRdr = new StreamReader(GlobalConstants.APP_PATH + "/res/" + filename);
 
 				byte[] byTempBuffer = new byte[streamLength];
 				int nCount = strmRdr.BaseStream.Read(byTempBuffer, StateEngine.ZERO, byTempBuffer.Length);
 				byBuffer= new byte[nCount];
 				Array.Copy(byTempBuffer,StateEngine.ZERO,byBuffer,StateEngine.ZERO,nCount);
+				strmRdr.Close();
 			}
 			catch(Exception e)
 			{
@@ -249,6 +251,8 @@ namespace DDR
 			}
 			catch(Exception e)
 			{
+				if(strmRdr != null)
+					strmRdr.Close();
 				ErrorHandler.DisplayErrorMsg(ErrorHandler.EErrCode.errFileOperation);
 				Application.DoEvents();
 				return null;

@@ -150,6 +150,30 @@ namespace DDR.Tests
 		}
 
 		[Fact]
+		public void MusicAndLanguageFilesAreReadWholeAndClosed()
+		{
+			string szFile = GlobalConstants.APP_PATH + "/res/test.mus";
+			byte[] data = new byte[40000];
+			data[data.Length - 1] = 7;
+			File.WriteAllBytes(szFile, data);
+			byte[] read = FileManager.ReadMusicFile("test.mus");
+			Assert.False(Game.IsOpen(szFile));
+			Assert.Equal(data, read);
+
+			// the second language's strings
+			File.WriteAllText(GlobalConstants.APP_PATH + "/res/l2.txt", "second\n");
+			try
+			{
+				FileManager.LoadLang(1);
+				Assert.Equal("second", FileManager.szString[0]);
+			}
+			finally
+			{
+				FileManager.LoadLang(0);
+			}
+		}
+
+		[Fact]
 		public void ArchiveHeadersReadEveryByteValue()
 		{
 			// two files: 0x80 bytes at 0, then 0x90 bytes of 0xAB at 0x80
