@@ -971,8 +971,8 @@ namespace DDR
                 gameBackground.Dispose();
                 gameBackground = null;
             }
-            if (reg != null) reg = null;
-            if (regclip != null) regclip = null;
+            if (reg != null) { reg.Dispose(); reg = null; }
+            if (regclip != null) { regclip.Dispose(); regclip = null; }
             tempG.Dispose();
             bg = null; tempG = null;
         }
@@ -2002,6 +2002,7 @@ namespace DDR
 				}
 				/* Result var reset */
 
+				if (gameBackground != null) ClearGameVariables();
 				bg = new GameGraphics();
 				gameBackground = new Bitmap(GetWidth(), GetHeight());
 				tempG = Graphics.FromImage(gameBackground);
@@ -2183,7 +2184,7 @@ namespace DDR
             g.ClipRect(0, bitmapFont.GetFontHeight() + 2 + 7 + 6 + 3 + 2 + 4, nCanvasWidth, nCanvasHeight - (bitmapFont.GetFontHeight() + 2 + 7 + 6 + 3 + 2 + 4) - 25 - (bitmapFont.GetHeight() + 2));
             g.SetColor(61, 102, 1);
             for (int x = 0, termX = nCanvasHeight - (bitmapFont.GetFontHeight() + 2 + 7 + 6 + 3 + 2 + 4) - 25 - (bitmapFont.GetHeight() + 2); x < termX; x += back.Height)
-                g.GetGraphics().DrawImage(back, new Rectangle(0, x + (bitmapFont.GetFontHeight() + 2 + 7 + 6 + 3 + 2 + 4), nCanvasWidth, termX), new Rectangle(0, 0, back.Width, back.Height), GraphicsUnit.Pixel);
+                g.GetGraphics().DrawImage(back, new Rectangle(0, x + (bitmapFont.GetFontHeight() + 2 + 7 + 6 + 3 + 2 + 4), nCanvasWidth, back.Height));
 			g.PopClip();
 
             g.SetColor(37, 59, 1);
@@ -2243,7 +2244,7 @@ namespace DDR
             if (!DDR.bPotrait)
             {
                 origClip = new Rectangle(Convert.ToInt32(DDR.ddrGraphics.ClipBounds.X), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Y), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Width), Convert.ToInt32(DDR.ddrGraphics.ClipBounds.Height));
-                DDR.ddrGraphics.Clip = new Region(new Rectangle(origClip.X + tRate / 2, origClip.Y, origClip.Width - tRate, origClip.Height - patchW));
+                DDR.ddrGraphics.SetClip(new Rectangle(origClip.X + tRate / 2, origClip.Y, origClip.Width - tRate, origClip.Height - patchW));
             }
             int realH = GlobalConstants.T_IMAGEW;
             if (y + GlobalConstants.T_IMAGEW > nDbHeight) realH = nDbHeight - y;
@@ -2260,7 +2261,7 @@ namespace DDR
 					if (x > 0) g.FillRect(0, y, x, realH);
 					break;
 			}
-            if (!DDR.bPotrait) DDR.ddrGraphics.Clip = new Region(origClip);
+            if (!DDR.bPotrait) DDR.ddrGraphics.SetClip(origClip);
         }
 
         // Returns the beginning x coordinate of a transition depending on the index and current state

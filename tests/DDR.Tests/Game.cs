@@ -189,6 +189,17 @@ namespace DDR.Tests
 			return nCount;
 		}
 
+		// Pixels of the back buffer in a colour
+		public int Pixels(Color colour)
+		{
+			Bitmap bmp = (Bitmap)Form.GetType().GetField("BackBuffer", ANY).GetValue(Form);
+			int nCount = 0;
+			for (int j = 0; j < bmp.Height; j++)
+				for (int i = 0; i < bmp.Width; i++)
+					if (bmp.GetPixel(i, j).ToArgb() == colour.ToArgb()) nCount++;
+			return nCount;
+		}
+
 		public void Dispose()
 		{
 			StateEngine.bIsRunning = false;

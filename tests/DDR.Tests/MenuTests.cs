@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -106,8 +107,17 @@ namespace DDR.Tests
 			using (Game game = new Game())
 			{
 				game.ToMainMenu();
+				// the background's tiles each drawn whole across the screen: a tile of two colours shows both
+				Bitmap tile = new Bitmap(16, 16);
+				using (Graphics gt = Graphics.FromImage(tile))
+				{
+					gt.Clear(Color.Red);
+					gt.FillRectangle(Brushes.Blue, 0, 8, 16, 8);
+				}
+				game.Set("back", tile);
 				game.Choose(2);
 				game.RunTo(11);
+				Assert.True(game.Pixels(Color.Blue) >= 8 * game.Get<int>("nCanvasWidth"));
 				for (int i = 1; i <= 4; i++)
 				{
 					game.Key(Keys.Enter);

@@ -107,9 +107,14 @@ namespace DDR.Tests
 			using (Game game = new Game())
 			{
 				Play(game, 0);
+				Region[] regions = { game.Get<Region>("reg"), game.Get<Region>("regclip") };
 				Hit(game, 1500, LEFT);
 				int nScore = game.Get<int>("ddr_point");
 				game.RunTo(25);
+				// the play area's clip regions are freed with the game's buffers
+				using (Bitmap bmp = new Bitmap(1, 1))
+				using (Graphics gr = Graphics.FromImage(bmp))
+					foreach (Region region in regions) Assert.Throws<ArgumentException>(() => region.GetBounds(gr));
 				Assert.Equal(1, game.Get<int>("nPopn_gameResult"));
 				game.RunTo(29, 100);
 				Assert.Equal(new int[] { 1, 0, 0, 0, 2, 0, 0 }, Counts(game));
@@ -190,8 +195,11 @@ namespace DDR.Tests
 				game.Key(Keys.F2);
 				game.RunTo(14);
 
+				Image background = game.Get<Image>("gameBackground");
 				game.Choose(0);
 				game.RunTo(22);
+				// the replay makes the play screen's background anew and frees the last
+				Assert.Throws<ArgumentException>(() => background.Width);
 				Assert.True(game.Engine.bIsReplayingGame);
 				Assert.Equal(0, Counts(game)[0] + Counts(game)[1]);
 				RunPast(game, 1700);
