@@ -172,6 +172,7 @@ namespace DDR
 			}
 			catch(Exception e)
 			{
+				ErrorHandler.DisplayErrorMsg(ErrorHandler.EErrCode.errInstanceNotCreated);
 			}
 		}
         public void SysExt(object[] obj)
@@ -299,7 +300,9 @@ namespace DDR
                     clientDC.DrawImage(BackBuffer, 0,0);
                 
                     if(DebugDisplay != null)
-						e.Graphics.DrawString(DebugDisplay,new Font("",12),new SolidBrush(Color.Red),new Rectangle(100,5,100,50));
+						using(Font debugFont = new Font("",12))
+						using(SolidBrush debugBrush = new SolidBrush(Color.Red))
+							e.Graphics.DrawString(DebugDisplay,debugFont,debugBrush,new Rectangle(100,5,100,50));
 					
 					if(bTimerOn)
                     {

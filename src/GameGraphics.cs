@@ -323,7 +323,9 @@ namespace DDR
         {
             try
             {
-                g.DrawLine(new Pen(GameGraphics.currentColor), x1 + this.ntranslateX, y1 + ntranslateY, x2 + this.ntranslateX, y2 + this.ntranslateY);
+                Pen pen = new Pen(GameGraphics.currentColor);
+                g.DrawLine(pen, x1 + this.ntranslateX, y1 + ntranslateY, x2 + this.ntranslateX, y2 + this.ntranslateY);
+                pen.Dispose();
 
             }
             catch (Exception ex)
