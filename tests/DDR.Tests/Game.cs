@@ -178,26 +178,21 @@ namespace DDR.Tests
 			return Get<byte[]>("resData")[(int)offset];
 		}
 
-		// Pixels of the back buffer that are not black, in a band of rows
-		public int LitPixels(int y, int h)
+		// Pixels of the back buffer, in a band of rows, that bMatch holds for
+		public int Pixels(int y, int h, Func<Color, bool> bMatch)
 		{
 			Bitmap bmp = (Bitmap)Form.GetType().GetField("BackBuffer", ANY).GetValue(Form);
 			int nCount = 0;
 			for (int j = y; j < y + h; j++)
 				for (int i = 0; i < bmp.Width; i++)
-					if (bmp.GetPixel(i, j).ToArgb() != Color.Black.ToArgb()) nCount++;
+					if (bMatch(bmp.GetPixel(i, j))) nCount++;
 			return nCount;
 		}
 
-		// Pixels of the back buffer in a colour
-		public int Pixels(Color colour)
+		// Pixels of the back buffer that are not black, in a band of rows
+		public int LitPixels(int y, int h)
 		{
-			Bitmap bmp = (Bitmap)Form.GetType().GetField("BackBuffer", ANY).GetValue(Form);
-			int nCount = 0;
-			for (int j = 0; j < bmp.Height; j++)
-				for (int i = 0; i < bmp.Width; i++)
-					if (bmp.GetPixel(i, j).ToArgb() == colour.ToArgb()) nCount++;
-			return nCount;
+			return Pixels(y, h, c => c.ToArgb() != Color.Black.ToArgb());
 		}
 
 		public void Dispose()

@@ -117,7 +117,7 @@ namespace DDR.Tests
 				game.Set("back", tile);
 				game.Choose(2);
 				game.RunTo(11);
-				Assert.True(game.Pixels(Color.Blue) >= 8 * game.Get<int>("nCanvasWidth"));
+				Assert.True(game.Pixels(0, game.Get<int>("nCanvasHeight"), c => c.ToArgb() == Color.Blue.ToArgb()) >= 8 * game.Get<int>("nCanvasWidth"));
 				for (int i = 1; i <= 4; i++)
 				{
 					game.Key(Keys.Enter);
